@@ -10,13 +10,10 @@ using System.Web.SessionState;
 using NetCMS.Config;
 using NetCMS.Content;
 using NetCMS.Common;
-using NetCMS.Common.Tools;
 using NetCMS.Global;
 using NetCMS.Content.Common;
 using NetCMS.DALProfile;
 using NetCMS.Model;
-using NetCMS.Content.Jobs;
-using NetCMS.Model.Jobs;
 using System.Collections.Specialized;
 using NetCMS.Publish;
 
@@ -213,7 +210,7 @@ public class PdoPage : System.Web.UI.Page
 		}
 		else
 		{
-			if((int)rd_username[0]==0)
+			if(Convert.ToInt32(rd_username[0])==0)
 			{
 				message="已通过检测，可以使用";
 				status=0;
@@ -236,9 +233,9 @@ public class PdoPage : System.Web.UI.Page
 	/// </summary>
 	private void GetInfo() 
 	{
-		xmlDoc.LoadXml("<root><appid/><status>0</status><body><message/><email/><question/><answer/><savecookie/><truename/><gender/><birthday/><qq/><msn/><mobile/><telephone/><address/><zipcode/><homepage/><userip/><jointime/><experience/><ticket/><valuation/><balance/><posts/><userstatus/></body></root>");
+		xmlDoc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?><root><appid/><status>0</status><body><message/><email/><question/><answer/><savecookie/><truename/><gender/><birthday/><qq/><msn/><mobile/><telephone/><address/><zipcode/><homepage/><userip/><jointime/><experience/><ticket/><valuation/><balance/><posts/><userstatus/></body></root>");
 
-		string sql="select * from "+Fetch.TablePrefix+"user a  inner join  "+Fetch.TablePrefix+"sys_userfields b  on  b.usernum=a.usernum where a.username='"+Text.SqlEncode(username)+"'";
+		string sql="select * from "+Fetch.TablePrefix+"sys_user a  inner join  "+Fetch.TablePrefix+"sys_userfields b  on  b.usernum=a.usernum where a.username='"+Text.SqlEncode(username)+"'";
 		DataTable dt=DbHelper.ExecuteTable(CommandType.Text,sql,null);
 		if (dt .Rows.Count <1) 
 		{
@@ -600,7 +597,7 @@ public class PdoPage : System.Web.UI.Page
 			UserFields mUserFields=new UserFields ();
 			UserGroup mUserGroup=new UserGroup() ;
 			userparm=bpuser.UserParam(UserGroupType);
-			string UserPassword=NetCMS.Common.Input.MD5(password,true);
+			string UserPassword=Text.MD5(password);
 
 			string usernum=NetCMS.Common.Rand.Number(12);
 			muser.Id=0;
@@ -628,7 +625,7 @@ public class PdoPage : System.Web.UI.Page
 				message = "注册失败，用户名已经被占用";
 				status=1;
 				string sql_deluser="delete from  "+Fetch.TablePrefix+"sys_user where username='"+muser.UserName+"'";
-				DbHelper.ExecuteNonQuery (CommandType.Text , "delete from ", null);
+				DbHelper.ExecuteNonQuery (CommandType.Text , sql_deluser, null);
 			}
 			else
 			{
@@ -682,7 +679,7 @@ public class PdoPage : System.Web.UI.Page
 				muser.FriendClass="";
 				muser.LoginLimtNumber=0;
 				
-				muser.LastIP=NetCMS.Common.Public.getUserIP();
+				muser.LastIP=Fetch.UserIp;
 				muser.SiteID="";
 				muser.Addfriend="2";//好友验证
 
@@ -828,6 +825,8 @@ public class PdoPage : System.Web.UI.Page
 					break;
 				case "getinfo":
 					this.GetInfo();
+					this.OutputData();
+					__Finished = true;
 					break;
 				case "checkemail":
 					CheckEmail();
@@ -1077,6 +1076,7 @@ public class PdoPage : System.Web.UI.Page
 			xmlDoc.XmlResolver = null;
 			// 装载 XML
 			xmlDoc.Load((XmlReader)__xmlTextReader );
+			__xmlTextReader = new XmlTextReader(new StringReader(xmlDoc.OuterXml));
 			
 			__xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;
 			__xmlTextReader.MoveToContent();
@@ -1116,6 +1116,8 @@ public class PdoPage : System.Web.UI.Page
 	{
 		this.__IsSuccess = false;
 		this.__ResponseBodyMessage = "NetCMS Api 错误提示：" + errorMessage;
+		this.status = 1;
+		this.message = errorMessage;
 		this.__Finish();
 		Response.End();
 	}

@@ -416,6 +416,7 @@ namespace NetCMS.API.PDO
 				newStream = response.GetResponseStream();
 				StreamReader reader = new StreamReader(newStream, System.Text.Encoding.GetEncoding("gb2312"));
 				string poststr = reader.ReadToEnd();
+				reader.Close();
 				try
 				{
 					vDoc.LoadXml(poststr);

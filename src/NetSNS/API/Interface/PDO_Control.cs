@@ -6,9 +6,7 @@ using System.Security.Cryptography;
 using System.Data;
 
 using System.Web;
-using NetSNS.Model;
-using NetSNS.BLL.User;
-using NetSNS.DALProfile;
+using NetCMS.DALProfile;
 using MyFunc;
 namespace NetSNS.API.Interface
 {
@@ -23,7 +21,7 @@ namespace NetSNS.API.Interface
             //读取配置文件
 
             XmlDocument mydoc = new XmlDocument();
-            mydoc.Load(MyFunc.Fetch.MapPath(XMLPath));
+            mydoc.Load(Fetch.MapPath(XMLPath));
             XmlElement myRoot = mydoc.DocumentElement;
             Dictionary<string, string> dict = new Dictionary<string, string>();
             XmlNodeList ChildNodes = myRoot.GetElementsByTagName("Item");
@@ -39,7 +37,7 @@ namespace NetSNS.API.Interface
             XMLPath = url;
             //读取配置文件
             XmlDocument mydoc = new XmlDocument();
-            mydoc.Load(MyFunc.Fetch.MapPath(XMLPath));
+            mydoc.Load(Fetch.MapPath(XMLPath));
             XmlElement myRoot = mydoc.DocumentElement;
             Dictionary<string, string> dict = new Dictionary<string, string>();
             XmlNodeList ChildNodes = myRoot.GetElementsByTagName("Item");
@@ -92,7 +90,7 @@ namespace NetSNS.API.Interface
         {
             string LoginString = "";
             Login(email, password, saveDays, ref LoginString);
-            MyFunc.Fetch.Trace(LoginString);
+            Fetch.Trace(LoginString);
         }
         public void Login(string email, string password, int saveDays, ref string LoginString)
         {
@@ -126,7 +124,7 @@ namespace NetSNS.API.Interface
         {
             string LoginString = "";
             Logout(email,ref LoginString);
-            MyFunc.Fetch.Trace(LoginString);
+            Fetch.Trace(LoginString);
         }
         public void Logout(string email, ref string Outstring)
         {
@@ -264,10 +262,10 @@ namespace NetSNS.API.Interface
             api.SetValue("truename", truename, 0);
             api.SendHttpData();
             string cookie=api.SetCookie(email, password, experience.ToString());
-            MyFunc.Fetch.Trace(cookie);
+            Fetch.Trace(cookie);
             if (api.Status == "1")
             {
-                string commandText = "delete from " + MyFunc.Fetch.TablePrefix + "user where email='" + Text.SqlEncode(email) + "'";
+                string commandText = "delete from " + Fetch.TablePrefix + "user where email='" + Text.SqlEncode(email) + "'";
                 DbHelper.ExecuteNonQuery(CommandType.Text, commandText);
                 System.Web.HttpContext.Current.Response.Write(api.Message);
                 System.Web.HttpContext.Current.Response.End();
@@ -432,6 +430,7 @@ namespace NetSNS.API.Interface
                 System.IO.StreamReader rs = new System.IO.StreamReader(sr, Encoding.GetEncoding("gb2312"));
 
                     string result = rs.ReadToEnd();
+                    rs.Close();
                 try
                 {  // 获取 XML对象
 
