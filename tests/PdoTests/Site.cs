@@ -33,7 +33,7 @@ public class Site : IDisposable
         Run("bash", "start.sh");
         for (int i = 0; ; i++)
         {
-            try { Post(Name(), "checkname"); break; }
+            try { http.GetAsync("api/pdo.aspx").Wait(); break; }
             catch when (i < 60) { Thread.Sleep(1000); }
         }
     }
@@ -58,7 +58,7 @@ public class Site : IDisposable
     public XmlDocument PostRaw(string body) =>
         Xml(http.PostAsync("api/pdo.aspx", new StringContent(body)).Result.Content.ReadAsByteArrayAsync().Result);
 
-    public static XmlDocument Xml(byte[] bytes)
+    static XmlDocument Xml(byte[] bytes)
     {
         var doc = new XmlDocument();
         doc.Load(new MemoryStream(bytes));
