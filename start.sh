@@ -14,6 +14,6 @@ dotnet build NetCMS.csproj -nologo -v q
 mkdir -p "$PDO_RUN"
 # www-data serves the tree: let it through the folders above it where it can't pass
 d=$PWD
-until runuser -u www-data -- test -r site/web.config || [ "$d" = / ]; do chmod o+x "$d"; d=$(dirname "$d"); done
+until runuser -u www-data -- test -r "$PWD/site/web.config" || [ "$d" = / ]; do chmod o+x "$d"; d=$(dirname "$d"); done
 chown www-data:www-data "$PDO_RUN" site/App_Data site/App_Data/netcms.db site/api
 apache2 -f "$PWD/apache.conf" -k start
