@@ -7,7 +7,7 @@ namespace PdoTests;
 [Collection("site")]
 public class EndpointTests
 {
-    const string RegFields = "<password>pw1</password><email>a@b.c</email><gender>1</gender><question>q</question><answer>a</answer>";
+    const string RegFields = "<password>pw1</password><email>a@b.c</email><gender>0</gender><question>q</question><answer>a</answer>";
     readonly Site site;
 
     public EndpointTests(Site site) => this.site = site;
@@ -32,7 +32,8 @@ public class EndpointTests
     public void RegUserWritesTheUserAndRefusesEmptyPasswordOrTakenName()
     {
         string name = Register();
-        Assert.Equal(Md5("pw1") + "|1|1", site.Sql("select u.UserPassword, count(distinct f.ID), count(distinct g.Id) from NT_sys_user u" +
+        Assert.Equal(Md5("pw1") + "|a@b.c|1|q|" + Md5("a") + "|1|1", site.Sql("select u.UserPassword, u.Email, u.Sex, u.PassQuestion, u.PassKey," +
+            " count(distinct f.ID), count(distinct g.Id) from NT_sys_user u" +
             $" join NT_sys_userfields f on f.userNum = u.UserNum join NT_user_Ghistory g on g.userNum = u.UserNum where u.UserName = '{name}'"));
         Assert.Equal("1 参数非法，操作失败！", Answer(site.Post(Name(), "reguser", RegFields.Replace("pw1", ""))));
         Assert.Equal("1 注册失败，用户名已经被占用", Answer(site.Post(name, "reguser", RegFields)));
@@ -90,7 +91,7 @@ public class EndpointTests
         string body = "";
         foreach (string field in new[] { "email", "question", "gender", "truename", "qq", "msn", "telephone", "mobile", "address", "userip", "experience", "ticket", "userstatus" })
             body += info.SelectSingleNode("root/body/" + field).InnerText.Trim() + "|";
-        Assert.Equal("g@h.i|q|1|Real|11|m|t|mo|ad|127.0.0.1|10|20|1|", body);
+        Assert.Equal("g@h.i|q|0|Real|11|m|t|mo|ad|127.0.0.1|10|20|1|", body);
         Assert.NotEqual("", info.SelectSingleNode("root/body/jointime").InnerText);
         Assert.Equal("1 所查询的用户不存在！", Answer(site.Post(Name(), "getinfo")));
     }
@@ -124,7 +125,8 @@ public class EndpointTests
         string name = Register();
         var browser = Browser();
         string query = $"api/pdo.aspx?syskey={Md5(name + SysKey)}&username={name}&savecookie=0";
-        Assert.Equal("", site.Get(query + $"&password={Md5("pw1", 32)}&rawpassword=pw1", browser));
+        Assert.Contains("<status>0</status>", site.Get(query + $"&password={Md5("pw1", 32)}&rawpassword=pw1", browser));
+        Assert.Contains("syskey=***", site.Log());
         Assert.Contains("signed in: " + name + "<", site.Get("example/client.aspx", browser));
         Assert.StartsWith("1 ", Answer(site.GetXml(query + "&password=x&rawpassword=bad")));
         site.Get(query + "&password=&rawpassword=", browser);

@@ -24,7 +24,7 @@ namespace NetCMS.API.PDO
 /// </summary>
 internal class Fetch
 {
-	public static HttpSessionState Session = HttpContext.Current.Session;
+	public static HttpSessionState Session { get { return HttpContext.Current.Session; } }
 	public static string MapPath(string url)
 	{
 		return HttpContext.Current.Server.MapPath(url);
@@ -38,7 +38,7 @@ internal class Fetch
 	{ 
 		get
 		{
-			if(HttpContext.Current.Request.ServerVariables["HTTP_VIA"] != null)
+			if(HttpContext.Current.Request.ServerVariables["HTTP_VIA"] != null && HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
 				return  HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString();
 			else
 				return  HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"].ToString();
@@ -82,6 +82,7 @@ public class PdoPage : System.Web.UI.Page
 	private bool __IsSuccess = true;
 	private bool __Finished = false;
 	private readonly Dictionary<string, string> __ApiCfg = null;
+	private static readonly object __LogLock = new object();
 
 	public PdoPage()
 	{
@@ -140,8 +141,8 @@ public class PdoPage : System.Web.UI.Page
 			{
 				return;
 			}
-            __Finished = true;
 			__Finish();
+            __Finished = true;
 		}
 		
 	}
@@ -632,11 +633,11 @@ public class PdoPage : System.Web.UI.Page
 				muser.NickName="";
 				muser.RealName="";
 				muser.UserPassword=UserPassword;
-				muser.PassQuestion="";
-				muser.PassKey="";
+				muser.PassQuestion=question;
+				muser.PassKey=answer;
 				muser.CertType="";
 				muser.CertNumber="";
-				muser.Email="";
+				muser.Email=email;
 				muser.mobile="";
 				muser.IDcardFiles="";
 				muser.EmailCode="";
@@ -650,7 +651,7 @@ public class PdoPage : System.Web.UI.Page
 				muser.ParmConstrNum=0;
 				muser.isAdmin=0;
 				muser.UserGroupNumber=userparm.RegGroupNumber;
-				muser.Sex=0;				
+				muser.Sex=Convert.ToInt32(gender);				
 				muser.birthday=Convert.ToDateTime("1980-11-11");
 				muser.Userinfo="";
 				muser.UserFace=""+NetCMS.Publish.CommonData.getUrl()+"/sysImages/user/noHeadpic.gif";
@@ -883,7 +884,7 @@ public class PdoPage : System.Web.UI.Page
 	private EnumLoginState Login(string UserName,string PassWord,out GlobalUserInfo info)
 	{
 		NetCMS.Content.UserLogin mUserLogin=new NetCMS.Content.UserLogin();
-		return mUserLogin.PersonLogin (username,PassWord,out info);
+		return mUserLogin.PersonLogin (UserName,PassWord,out info);
 	}
 
 	#endregion
@@ -1004,6 +1005,7 @@ public class PdoPage : System.Web.UI.Page
 				xmlTextWriter = null;
 			}
 		}
+		lock (__LogLock)
 		using (StreamWriter __logWriter = new StreamWriter (Server.MapPath ("/Api/api.log"), false))
 		{
 			if (0 == Get("syskey").Length && 0 == Get("username").Length && null != __RequestData)
@@ -1031,11 +1033,11 @@ public class PdoPage : System.Web.UI.Page
 	}
 
 	/// <summary>
-	/// 日志中隐藏密码类字段的值
+	/// 日志中隐藏密码类字段与安全码的值
 	/// </summary>
 	private static string __LogValue(string key, string value)
 	{
-		if (null != key && key.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
+		if (null != key && (key.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0 || string.Equals(key, "syskey", StringComparison.OrdinalIgnoreCase)))
 		{
 			return "***";
 		}

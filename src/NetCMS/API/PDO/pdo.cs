@@ -184,7 +184,6 @@ namespace NetCMS.API.PDO
 			pData.SetValue("userstatus", stus.ToString(), 0);
 			pData.SetValue("truename", truename, 0);
 			pData.SendHttpData();
-			Fetch.Trace(pData.SetCookie(name, password, experience.ToString()));
 			if (pData.Status == "1")
 			{
 				string sql = "delete from " + Fetch.TablePrefix + "sys_user where username='" + Text.SqlEncode(name) + "'";
@@ -192,6 +191,7 @@ namespace NetCMS.API.PDO
 				HttpContext.Current.Response.Write(pData.Message);
 				HttpContext.Current.Response.End();
 			}
+			Fetch.Trace(pData.SetCookie(name, password, "0"));
 		}
 
 		public void UpdateUser(string name, string password, string answer, string email, string question, string truename, string info, string userface, string sex)
@@ -225,6 +225,11 @@ namespace NetCMS.API.PDO
 			}
 			pData.SetValue("truename", truename, 0);
 			pData.SendHttpData();
+			if (pData.Status == "1")
+			{
+				HttpContext.Current.Response.Write(pData.Message);
+				HttpContext.Current.Response.End();
+			}
 		}
 
 		public bool Enabled()
@@ -261,6 +266,7 @@ namespace NetCMS.API.PDO
 
 		public Config()
 		{
+			this.XMLPath = "/api/pdo.config";
 			XmlDocument doc = new XmlDocument();
 			doc.Load(Fetch.MapPath(XMLPath));
 			XmlElement xe = doc.DocumentElement;
@@ -408,7 +414,7 @@ namespace NetCMS.API.PDO
 				WebRequest request = WebRequest.Create(url);
 				request.Method = "POST";
 				string data = xmlDoc.InnerXml;
-				byte[] bytes = System.Text.Encoding.Default.GetBytes(data);
+				byte[] bytes = System.Text.Encoding.GetEncoding("gb2312").GetBytes(data);
 				Stream newStream = request.GetRequestStream();
 				newStream.Write(bytes, 0, bytes.Length);
 				newStream.Close();

@@ -18,6 +18,7 @@ namespace NetSNS.API.Interface
         public Dictionary<string, string> Dict { get => dict; set => dict = value; }
         public Config()
         {
+            XMLPath = "/api/pdo.config";
             //读取配置文件
 
             XmlDocument mydoc = new XmlDocument();
@@ -261,8 +262,6 @@ namespace NetSNS.API.Interface
             api.SetValue("userstatus", userstatus.ToString(), 0);
             api.SetValue("truename", truename, 0);
             api.SendHttpData();
-            string cookie=api.SetCookie(email, password, experience.ToString());
-            Fetch.Trace(cookie);
             if (api.Status == "1")
             {
                 string commandText = "delete from " + Fetch.TablePrefix + "user where email='" + Text.SqlEncode(email) + "'";
@@ -270,6 +269,8 @@ namespace NetSNS.API.Interface
                 System.Web.HttpContext.Current.Response.Write(api.Message);
                 System.Web.HttpContext.Current.Response.End();
             }            
+            string cookie=api.SetCookie(email, password, "0");
+            Fetch.Trace(cookie);
         }
         public void UpdateUser(string name, string password, string answer,
             string email, string question,
@@ -312,6 +313,11 @@ namespace NetSNS.API.Interface
             }
             api.SetValue("truename", truename, 0);
             api.SendHttpData();
+            if (api.Status == "1")
+            {
+                System.Web.HttpContext.Current.Response.Write(api.Message);
+                System.Web.HttpContext.Current.Response.End();
+            }
         }
 
         public bool Enabled()
@@ -414,7 +420,7 @@ namespace NetSNS.API.Interface
                 request.Method = "POST";
 
                 content = xmlDoc.InnerXml;
-                byte[] bs = Encoding.Default.GetBytes(content);
+                byte[] bs = Encoding.GetEncoding("gb2312").GetBytes(content);
                 System.IO.Stream sr = request.GetRequestStream();
                 sr.Write(bs, 0, bs.Length);
 

@@ -6,7 +6,7 @@ namespace NetSNS.API.Interface
 {
 	internal class Fetch
 	{
-        public static HttpSessionState Session = HttpContext.Current.Session;
+        public static HttpSessionState Session { get { return HttpContext.Current.Session; } }
 
 		public Fetch()
 		{
