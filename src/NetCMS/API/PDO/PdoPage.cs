@@ -463,8 +463,8 @@ public class PdoPage : System.Web.UI.Page
 	/// </summary>
 	private void LockUser() 
 	{		
-		string rawPassword = xmlDoc.SelectSingleNode("root/userstatus").InnerText;
-		if (rawPassword == "") 
+		string userstatusText = xmlDoc.SelectSingleNode("root/userstatus").InnerText;
+		if (userstatusText == "") 
 		{
 			status=1;
 			message="没有指定操作类型！";
@@ -473,7 +473,7 @@ public class PdoPage : System.Web.UI.Page
 		{
 			try 
 			{
-				int UserStatus=Convert.ToInt32(rawPassword);
+				int UserStatus=Convert.ToInt32(userstatusText);
 				if(UserStatus!=1)
 					UserStatus=0;
 				DateTime ban = DateTime.Now;
