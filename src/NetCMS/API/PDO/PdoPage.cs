@@ -7,11 +7,9 @@ using System.Web.UI.WebControls;
 using System.Xml;
 using System.IO;
 using System.Web.SessionState;
-using NetCMS.Config;
 using NetCMS.Content;
 using NetCMS.Common;
 using NetCMS.Global;
-using NetCMS.Content.Common;
 using NetCMS.DALProfile;
 using NetCMS.Model;
 using System.Collections.Specialized;
@@ -39,9 +37,9 @@ internal class Fetch
 		get
 		{
 			if(HttpContext.Current.Request.ServerVariables["HTTP_VIA"] != null && HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
-				return  HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString();
+				return  HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"];
 			else
-				return  HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"].ToString();
+				return  HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
 		}
 	}
 	public static string Get(string key) 
@@ -257,7 +255,6 @@ public class PdoPage : System.Web.UI.Page
 			{
 				xmlDoc.DocumentElement.SelectSingleNode("body/gender").InnerText="1";
 			}
-			string[] user_info=dr["UserInfo"].ToString().Split('\t');
 			xmlDoc.DocumentElement.SelectSingleNode("body/homepage").InnerText="";//没有此项目
 			xmlDoc.DocumentElement.SelectSingleNode("body/qq").InnerText=dr["qq"].ToString();
 			xmlDoc.DocumentElement.SelectSingleNode("body/msn").InnerText=dr["msn"].ToString();
@@ -361,11 +358,7 @@ public class PdoPage : System.Web.UI.Page
 			return false;
 		}	
 		
-		rootPublic aq=new rootPublic ();
-
-		string loginname=name;
-		string loginpwd=password;
-		if (loginname.Trim () == string.Empty  || loginpwd.Trim () == string.Empty)
+		if (name.Trim () == string.Empty  || password.Trim () == string.Empty)
 		{
 			status = 1;
 			message =  "没有输入用户名或密码";
@@ -373,17 +366,16 @@ public class PdoPage : System.Web.UI.Page
 
 		GlobalUserInfo userinfo;
 		
-		EnumLoginState EnumLoginStateExamine;
-		EnumLoginStateExamine = Login(loginname,loginpwd,out userinfo);
+		EnumLoginState loginState = Login(name,password,out userinfo);
 		
-		if (EnumLoginStateExamine == EnumLoginState .成功)
+		if (loginState == EnumLoginState .成功)
 		{
 			Global.Current.Set(userinfo);
 		}
 		else
 		{
 			status = 1;
-			message = "登陆验证不成功"+loginname;
+			message = "登陆验证不成功"+name;
 			return false;
 		}
 		return true;
@@ -476,11 +468,8 @@ public class PdoPage : System.Web.UI.Page
 				int UserStatus=Convert.ToInt32(userstatusText);
 				if(UserStatus!=1)
 					UserStatus=0;
-				DateTime ban = DateTime.Now;
-				if(UserStatus==1)
-					ban = ban.AddDays(365);
-					string sql="update "+Fetch.TablePrefix+"sys_user set islock="+UserStatus+" where username='"+SqlEncode(username)+"'";
-					DbHelper.ExecuteNonQuery(CommandType.Text , sql, null);
+				string sql="update "+Fetch.TablePrefix+"sys_user set islock="+UserStatus+" where username='"+SqlEncode(username)+"'";
+				DbHelper.ExecuteNonQuery(CommandType.Text , sql, null);
 
 				status=0;
 				if(UserStatus==1)
@@ -570,12 +559,11 @@ public class PdoPage : System.Web.UI.Page
 
 		email=SqlEncode(xmlDoc.SelectSingleNode("root/email").InnerText).Trim();
 		password=xmlDoc.SelectSingleNode("root/password").InnerText.Trim();
-		string gender_temp=xmlDoc.SelectSingleNode("root/gender").InnerText.Trim();
-		if(gender_temp=="0")
-			gender_temp="1";
+		gender=xmlDoc.SelectSingleNode("root/gender").InnerText.Trim();
+		if(gender=="0")
+			gender="1";
 		else
-			gender_temp="0";
-		gender=gender_temp;
+			gender="0";
 		question=SqlEncode(xmlDoc.SelectSingleNode("root/question").InnerText);
 		answer =xmlDoc.SelectSingleNode("root/answer").InnerText;
 
@@ -591,7 +579,6 @@ public class PdoPage : System.Web.UI.Page
 		else 
 		{
 			#region 用户注册实际
-			string regfilename=NetCMS.Config.UIConfig.UserdirFile;
 			NetCMS.Content.user bpuser=new NetCMS.Content.user ();
 			UserParam userparm=new UserParam();
 			NetCMS.Model.User muser=new NetCMS.Model.User ();
@@ -660,9 +647,9 @@ public class PdoPage : System.Web.UI.Page
 
 				string[] strs=userparm.setPoint.Split('|');
 
-				string enterpoint=strs[0].ToString();
+				string enterpoint=strs[0];
 				
-				string regpoint=strs[1].ToString();
+				string regpoint=strs[1];
                 
 				muser.iPoint=Convert.ToInt32(enterpoint);
 				muser.gPoint=Convert.ToInt32(regpoint);
@@ -750,8 +737,7 @@ public class PdoPage : System.Web.UI.Page
 
 	private bool CheckEmail()
 	{
-		string email = null;
-		email = __RequestData["email"];
+		string email = __RequestData["email"];
 		if(null != email && email.Length>0)
 		{
 			if(-1==email.IndexOf("@") || -1==email.IndexOf("."))
@@ -759,10 +745,7 @@ public class PdoPage : System.Web.UI.Page
 				__Throw ("请正确输入电子信箱");//请正确输入电子信箱。
 				return false;
 			}
-			int iCount = 0;
-			{
-				iCount = int.Parse(DbHelper.ExecuteScalar(CommandType.Text,"SELECT COUNT(1) FROM "+Fetch.TablePrefix +"sys_user WHERE Email='"+SqlEncode(email)+"'").ToString());	
-			}
+			int iCount = int.Parse(DbHelper.ExecuteScalar(CommandType.Text,"SELECT COUNT(1) FROM "+Fetch.TablePrefix +"sys_user WHERE Email='"+SqlEncode(email)+"'").ToString());	
 			if(iCount > 0)
 			{
 				__Throw("电子邮件“" +email+"”已被使用！");
@@ -925,7 +908,7 @@ public class PdoPage : System.Web.UI.Page
 	/// <returns></returns>
 	private bool ValidateMD5(string rawString, string md5String)
 	{
-		if(null==rawString || 0 == rawString.Length || null == md5String || 0 == md5String.Length || 0 == md5String.Length)
+		if(null==rawString || 0 == rawString.Length || null == md5String || 0 == md5String.Length)
 		{
 			return false;
 		}
@@ -1010,23 +993,20 @@ public class PdoPage : System.Web.UI.Page
 		{
 			if (0 == Get("syskey").Length && 0 == Get("username").Length && null != __RequestData)
 			{
-				foreach (Object __requestKey in __RequestData.Keys)
+				foreach (string __key in __RequestData.Keys)
 				{
-					string __key = (string)__requestKey;
 					__logWriter.Write("<" + __key + ">" + __LogValue(__key, __RequestData[__key]) + "</" + __key + ">\r\n");
 				}
 				__logWriter.Write("\r\n\r\n");
 			}
 			__logWriter.Write("Request.QueryString:\r\n");
-			foreach (Object __requestKey in Request.QueryString.Keys)
+			foreach (string __key in Request.QueryString.Keys)
 			{
-				string __key = (string)__requestKey;
 				__logWriter.Write(__key + "=" + __LogValue(__key, Request.QueryString[__key]) + "\r\n");
 			}
 			__logWriter.Write("Request.Form:\r\n");
-			foreach (Object __requestKey in Request.Form.Keys)
+			foreach (string __key in Request.Form.Keys)
 			{
-				string __key = (string)__requestKey;
 				__logWriter.Write(__key + "=" + __LogValue(__key, Request.Form[__key]) + "\r\n");
 			}
 		}
@@ -1077,7 +1057,7 @@ public class PdoPage : System.Web.UI.Page
 			xmlDoc = new XmlDocument();
 			xmlDoc.XmlResolver = null;
 			// 装载 XML
-			xmlDoc.Load((XmlReader)__xmlTextReader );
+			xmlDoc.Load(__xmlTextReader );
 			__xmlTextReader = new XmlTextReader(new StringReader(xmlDoc.OuterXml));
 			
 			__xmlTextReader.WhitespaceHandling = WhitespaceHandling.None;

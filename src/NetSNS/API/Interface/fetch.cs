@@ -30,9 +30,9 @@ namespace NetSNS.API.Interface
 			get
 			{
 				if (System.Web.HttpContext.Current.Request.ServerVariables["HTTP_VIA"] != null && System.Web.HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"] != null)
-					return System.Web.HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"].ToString();
+					return System.Web.HttpContext.Current.Request.ServerVariables["HTTP_X_FORWARDED_FOR"];
 				else
-					return System.Web.HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"].ToString();
+					return System.Web.HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
 			}
 		}
 
