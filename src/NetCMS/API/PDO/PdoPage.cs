@@ -180,8 +180,7 @@ public class PdoPage : System.Web.UI.Page
 			return false;
 		}
 		//检查SysKey
-		Dictionary<string, string> tmpParms = new Config("./pdo.config").Dict;
-		if (syskey != Text.MD5 (username+tmpParms["SYSKEY"]))
+		if (syskey != Text.MD5 (username+__SysKey))
 		{
 			status=1;
 			message = "非法请求。";
@@ -401,8 +400,7 @@ public class PdoPage : System.Web.UI.Page
 	{
 		if(action != "getinfo")
 			xmlDoc.LoadXml("<?xml version=\"1.0\" encoding=\"gb2312\"?>\n<root><appid>Dvbbs bbs</appid><status>0</status><body><message/></body></root>");
-		Dictionary<string, string> tmpParms = new Config("./pdo.config").Dict;
-		xmlDoc.DocumentElement.SelectSingleNode("appid").InnerText=tmpParms["APPID"];
+		xmlDoc.DocumentElement.SelectSingleNode("appid").InnerText=__AppId;
 		xmlDoc.DocumentElement.SelectSingleNode("status").InnerText=status.ToString();
 		XmlNode mNode = xmlDoc.CreateCDataSection(message.Replace("]]>","]]&gt;"));
 		xmlDoc.DocumentElement.SelectSingleNode("body/message").AppendChild(mNode);
@@ -886,8 +884,6 @@ public class PdoPage : System.Web.UI.Page
 			return false;
 		}
 
-		Dictionary<string, string> tmpParms = new Config("./pdo.config").Dict;
-		string __SysKey=tmpParms["SYSKEY"];
 		string syskey = Request.QueryString["syskey"];
 		if (null == syskey || 0 == syskey.Length)
 		{
