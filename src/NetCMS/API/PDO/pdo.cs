@@ -34,9 +34,9 @@ namespace NetCMS.API.PDO
 			pData.SetValue("action", "login", 0);
 			pData.SetValue("username", username, 1);
 			pData.SetValue("password", password, 0);
-			string sk = cf["SYSKEY"];
-			sk = Text.MD5(username + sk);
-			pData.SetValue("syskey", sk, 0);
+			string syskey = cf["SYSKEY"];
+			syskey = Text.MD5(username + syskey);
+			pData.SetValue("syskey", syskey, 0);
 			int save_opt = 0;
 			if (saveDays >= 7) save_opt = 1;
 			if (saveDays >= 30) save_opt = 2;
@@ -176,12 +176,12 @@ namespace NetCMS.API.PDO
 			pData.SetValue("userip", lastip, 0);
 			pData.SetValue("experience", experience.ToString(), 0);
 			pData.SetValue("ticket", money.ToString(), 0);
-			int stus = 0;
+			int userstatus = 0;
 			if (!isactivated)
 			{
-				stus = 4;
+				userstatus = 4;
 			}
-			pData.SetValue("userstatus", stus.ToString(), 0);
+			pData.SetValue("userstatus", userstatus.ToString(), 0);
 			pData.SetValue("truename", truename, 0);
 			pData.SendHttpData();
 			if (pData.Status == "1")
@@ -301,16 +301,16 @@ namespace NetCMS.API.PDO
 	{
 		public static string SqlEncode(string sqlString)
 		{
-			string strlist = "";
+			string result = "";
 			if ((sqlString == null) || (sqlString.Length == 0))
 			{
-				return strlist;
+				return result;
 			}
 			for (int i = 0; i < sqlString.Length; i++)
 			{
-				strlist += ((sqlString[i] == '\'') ? "''" : (sqlString[i] + ""));
+				result += ((sqlString[i] == '\'') ? "''" : (sqlString[i] + ""));
 			}
-			return strlist;
+			return result;
 		}
 
 		/// <summary>
@@ -370,8 +370,7 @@ namespace NetCMS.API.PDO
 		{
 			//type 0:InnerText,1:CDATA
 			name = name.ToLower();
-			XmlNode xn = null;
-			xn = xmlDoc.DocumentElement.SelectSingleNode(name);
+			XmlNode xn = xmlDoc.DocumentElement.SelectSingleNode(name);
 			if (xn == null)
 			{
 				xn = xmlDoc.DocumentElement.AppendChild(xmlDoc.CreateNode("element", name, ""));
@@ -389,8 +388,7 @@ namespace NetCMS.API.PDO
 
 		public string GetValue(string name)
 		{
-			XmlNode xn = null;
-			xn = xmlDoc.DocumentElement.SelectSingleNode(name);
+			XmlNode xn = xmlDoc.DocumentElement.SelectSingleNode(name);
 			if (xn != null)
 			{
 				return xn.InnerText;

@@ -25,10 +25,10 @@ namespace NetSNS.API.Interface
             mydoc.Load(Fetch.MapPath(XMLPath));
             XmlElement myRoot = mydoc.DocumentElement;
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            XmlNodeList ChildNodes = myRoot.GetElementsByTagName("Item");
-            for (int i = 0; i < ChildNodes.Count; i++)
+            XmlNodeList nlist = myRoot.GetElementsByTagName("Item");
+            for (int i = 0; i < nlist.Count; i++)
             {
-                dict.Add(ChildNodes[i].ChildNodes.Item(0).InnerXml, ChildNodes[i].ChildNodes.Item(1).InnerXml);
+                dict.Add(nlist[i].ChildNodes.Item(0).InnerXml, nlist[i].ChildNodes.Item(1).InnerXml);
             }
             Dict = dict;
 
@@ -41,10 +41,10 @@ namespace NetSNS.API.Interface
             mydoc.Load(Fetch.MapPath(XMLPath));
             XmlElement myRoot = mydoc.DocumentElement;
             Dictionary<string, string> dict = new Dictionary<string, string>();
-            XmlNodeList ChildNodes = myRoot.GetElementsByTagName("Item");
-            for (int i = 0; i < ChildNodes.Count; i++)
+            XmlNodeList nlist = myRoot.GetElementsByTagName("Item");
+            for (int i = 0; i < nlist.Count; i++)
             {
-                dict.Add(ChildNodes[i].ChildNodes.Item(0).InnerXml, ChildNodes[i].ChildNodes.Item(1).InnerXml);
+                dict.Add(nlist[i].ChildNodes.Item(0).InnerXml, nlist[i].ChildNodes.Item(1).InnerXml);
             }
             Dict = dict;
         }
@@ -53,18 +53,18 @@ namespace NetSNS.API.Interface
     {
         public static string SqlEncode(string sqlString)
         {
-            string bank = "";
+            string result = "";
             if ((string.IsNullOrEmpty(sqlString)))
             {
-                return bank;
+                return result;
             }
             else
             {
                 for (int i = 0; i < sqlString.Length; i++)
                 {
-                    bank += (sqlString[i] == '\'') ? "''" : sqlString[i] + "";
+                    result += (sqlString[i] == '\'') ? "''" : sqlString[i] + "";
                 }
-                return bank;
+                return result;
             }
         }
 
@@ -240,15 +240,15 @@ namespace NetSNS.API.Interface
                 sex = "0";
             api.SetValue("gender", sex, 0);
 
-            string[] obj = info.Split('\t');
-            if (obj != null && obj.Length >= 6)
+            string[] infos = info.Split('\t');
+            if (infos != null && infos.Length >= 6)
             {
-                api.SetValue("homepage", obj[0], 1);
-                api.SetValue("qq", obj[1], 0);
-                api.SetValue("msn", obj[2], 1);
-                api.SetValue("telephone", obj[3], 0);
-                api.SetValue("mobile", obj[4], 0);
-                api.SetValue("address", obj[5], 1);
+                api.SetValue("homepage", infos[0], 1);
+                api.SetValue("qq", infos[1], 0);
+                api.SetValue("msn", infos[2], 1);
+                api.SetValue("telephone", infos[3], 0);
+                api.SetValue("mobile", infos[4], 0);
+                api.SetValue("address", infos[5], 1);
             }
 
             api.SetValue("userip", lastip, 0);
@@ -301,15 +301,15 @@ namespace NetSNS.API.Interface
                 sex = "";
             api.SetValue("gender",sex, 0);
 
-            string[] obj = info.Split('\t');
-            if (obj != null && obj.Length >= 6)
+            string[] infos = info.Split('\t');
+            if (infos != null && infos.Length >= 6)
             {
-                api.SetValue("homepage", obj[0], 1);
-                api.SetValue("qq", obj[1], 0);
-                api.SetValue("msn", obj[2], 1);
-                api.SetValue("telephone", obj[3], 0);
-                api.SetValue("mobile", obj[4], 0);
-                api.SetValue("address", obj[5], 0);
+                api.SetValue("homepage", infos[0], 1);
+                api.SetValue("qq", infos[1], 0);
+                api.SetValue("msn", infos[2], 1);
+                api.SetValue("telephone", infos[3], 0);
+                api.SetValue("mobile", infos[4], 0);
+                api.SetValue("address", infos[5], 0);
             }
             api.SetValue("truename", truename, 0);
             api.SendHttpData();
@@ -374,9 +374,7 @@ namespace NetSNS.API.Interface
         public void SetValue(string name, string value, int type)
         {
             name = name.ToLower();
-            XmlNode node = null;
-
-            node = xmlDoc.DocumentElement.SelectSingleNode(name);
+            XmlNode node = xmlDoc.DocumentElement.SelectSingleNode(name);
 
             if (node == null)
             {
@@ -394,9 +392,7 @@ namespace NetSNS.API.Interface
         }
         public string GetValue(string name)
         {
-            XmlNode node = null;
-
-            node = xmlDoc.DocumentElement.SelectSingleNode(name);
+            XmlNode node = xmlDoc.DocumentElement.SelectSingleNode(name);
             if (node != null)
             {
                 return node.InnerText;
@@ -421,22 +417,22 @@ namespace NetSNS.API.Interface
 
                 content = xmlDoc.InnerXml;
                 byte[] bs = Encoding.GetEncoding("gb2312").GetBytes(content);
-                System.IO.Stream sr = request.GetRequestStream();
-                sr.Write(bs, 0, bs.Length);
+                System.IO.Stream newStream = request.GetRequestStream();
+                newStream.Write(bs, 0, bs.Length);
 
-                sr.Close();
+                newStream.Close();
 
                 // 响应结果
                 System.Net.WebResponse response = request.GetResponse();
 
-                sr = response.GetResponseStream();
+                newStream = response.GetResponseStream();
 
                 // 获取 RAW响应
 
-                System.IO.StreamReader rs = new System.IO.StreamReader(sr, Encoding.GetEncoding("gb2312"));
+                System.IO.StreamReader reader = new System.IO.StreamReader(newStream, Encoding.GetEncoding("gb2312"));
 
-                    string result = rs.ReadToEnd();
-                    rs.Close();
+                string result = reader.ReadToEnd();
+                reader.Close();
                 try
                 {  // 获取 XML对象
 
