@@ -140,7 +140,6 @@ public class PdoPage : System.Web.UI.Page
 				return;
 			}
 			__Finish();
-            __Finished = true;
 		}
 		
 	}
